@@ -41,6 +41,37 @@ namespace WPF_GUI
         private Plot_VOUT plot_VOUT;
         private Plot_PARAM plot_PARAM;
 
+        public MainWindow()
+        {
+            InitializeComponent();
+            dispatcher = this.Dispatcher;
+
+            Registers = new ObservableCollection<Register>();
+            for (int i = 0; i < MAX_REGISTER; i++)
+                Registers.Add(new Register((byte)i));
+
+            comm_create(Comm_type_t.COM);
+            Program.comm.Receive_data += msg_received;
+            Program.comm.Adapter_status_changed += comm_status;
+            msg_transmit += Program.comm.Send_data;
+
+            // No frame for one second counts as a lost link; "Storing..." shows for two seconds.
+            Program.receive_timer = new Timer(1000);
+            Program.receive_timer.Elapsed += receive_timer_elapsed;
+            Program.store_timer = new Timer(2000);
+            Program.store_timer.Elapsed += store_timer_elapsed;
+
+            // The plots read Program.Window, which Program.Init sets once this constructor returns.
+            Loaded += (sender, e) =>
+            {
+                plot_VOUT = new Plot_VOUT(wpfPlot1, new int[] { 32, 34 }, 10, 2, _graphMinWidth, _graphMinHeight);
+                plot_PARAM = new Plot_PARAM(wpfPlot2, new int[] { 2, 3, 4, 48, 49, 50 }, 20, _graphMinWidth, _graphMinHeight);
+                comm_status(this, EventArgs.Empty);
+            };
+
+            HideScriptErrors(webBrowser, true);
+        }
+
         public System.Collections.ObjectModel.ObservableCollection<Register> getReg()
         {
             return Registers;
@@ -246,12 +277,12 @@ namespace WPF_GUI
         {
             if (comm_type == Comm_type_t.COM)
             {
-                Program.comm = new Pelrebex.Comm.Comm_port_COM(Comm_baud_rate_t.BAUD_RATE_19200);
+                Program.comm = new Pelrebex.Comm.Comm_port_COM(Comm_baud_rate_t.bps_19200);
             }
 
             if (comm_type == Comm_type_t.FTDI)
             {
-                Program.comm = new Pelrebex.Comm.Comm_port_FTDI(Comm_baud_rate_t.BAUD_RATE_19200);
+                Program.comm = new Pelrebex.Comm.Comm_port_FTDI(Comm_baud_rate_t.bps_19200);
             }
         }
 

@@ -373,7 +373,9 @@ namespace WPF_GUI
             try
             {
                 // Hidden while the control is below the minimum size or no device is present.
-                if (!(p.RenderSize.Width < _graphMinWidth || p.RenderSize.Height < _graphMinHeight || Program.Device == null))                                                        /*Wenn die Fenstergröße geringer ist als [gewünschte Breite, gewünschte höhe] dann wird nicht angezeigt (hilft bei UI glitches) und es wird auch nicht initialiert*/
+                // The control answers only on its own thread.
+                Size size = _dispatcher.Invoke(() => p.RenderSize);
+                if (!(size.Width < _graphMinWidth || size.Height < _graphMinHeight || Program.Device == null))                                                        /*Wenn die Fenstergröße geringer ist als [gewünschte Breite, gewünschte höhe] dann wird nicht angezeigt (hilft bei UI glitches) und es wird auch nicht initialiert*/
                 {
 
                     _dispatcher.Invoke(() => { p.Visibility = Visibility.Visible; });

@@ -55,6 +55,7 @@ namespace WPF_GUI
             _graphMinWidth = minW;
             _graphMinHeight = minH;
             REFRESH_RATE_Mill = refresh;
+            P.WpfPlot.MouseMove += MouseEventHandler;
             for (int i = 0; i < RegisterListener.Length; i++) {
                
                 Registers[RegisterListener[i]].PropertyChanged += this.RefreshGraph;

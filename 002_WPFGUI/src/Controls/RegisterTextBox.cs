@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -129,7 +130,7 @@ namespace WPF_GUI.Controls
       }
       else
       {
-        ushort value = (ushort)int.Parse(text);
+        ushort value = (ushort)int.Parse(text, NumberStyles.Number);
         // Clamps to the limits, e.g. Min 10, Max 200 and an entry of 500 stores 200.
         value = (ushort)Math.Max(Math.Min(value, Max), Min);
         Value = value;
