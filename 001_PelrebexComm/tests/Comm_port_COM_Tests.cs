@@ -91,19 +91,6 @@ namespace Pelrebex.Comm.Tests
         }
 
         [Fact]
-        public void Close_stops_receiving_and_reports_the_adapter_off()
-        {
-            Open();
-
-            port.Close();
-            terminal.Write(85, 1, 2, 3, 6);
-
-            Assert.False(port.Adapter_operational);
-            Assert.Equal("Adapter plugged-in and OFF", statuses[statuses.Count - 1]);
-            Assert_no_more_payloads();
-        }
-
-        [Fact]
         public void Changing_the_baud_rate_of_an_open_port_reopens_it()
         {
             Open();

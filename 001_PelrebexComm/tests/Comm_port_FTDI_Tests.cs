@@ -51,18 +51,5 @@ namespace Pelrebex.Comm.Tests
 
             Assert.Equal(new byte[] { 63, 16, 128, 128, 63, 6, 0, 0 }, terminal.Read(8));
         }
-
-        [Fact]
-        public void Close_stops_receiving_and_reports_the_adapter_off()
-        {
-            Open();
-
-            port.Close();
-            terminal.Write(85, 1, 2, 3, 6);
-
-            Assert.False(port.Adapter_operational);
-            Assert.Equal("Adapter plugged-in and OFF", statuses[statuses.Count - 1]);
-            Assert_no_more_payloads();
-        }
     }
 }

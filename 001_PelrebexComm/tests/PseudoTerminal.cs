@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
-using System.Linq;
 using System.Threading;
-using Pelrebex.Comm;
 using Xunit;
 
 // The stand-ins' settings are process-wide environment variables, so the tests run one at a time.
@@ -57,52 +53,6 @@ namespace Pelrebex.Comm.Tests
             socat.Kill();
             socat.WaitForExit();
             Directory.Delete(folder, true);
-        }
-    }
-
-    /// <summary>
-    /// A port on a fresh pseudo-terminal, with the statuses and payloads it raises.
-    /// </summary>
-    public abstract class Port_test<T> : IDisposable where T : Comm_port
-    {
-        protected readonly PseudoTerminal terminal = new PseudoTerminal();
-        protected readonly T port;
-        protected readonly List<string> statuses = new List<string>();
-        private readonly BlockingCollection<byte[]> payloads = new BlockingCollection<byte[]>();
-
-        protected Port_test(T port)
-        {
-            this.port = port;
-            port.Adapter_status_changed += (sender, e) => statuses.Add(port.Adapter_status);
-            port.Receive_data += payloads.Add;
-        }
-
-        /// <summary>
-        /// Opened outside xunit's synchronisation context, where the reading loop's
-        /// BackgroundWorker would count as the test's pending work until the port closes.
-        /// </summary>
-        protected bool Open()
-        {
-            SynchronizationContext.SetSynchronizationContext(null);
-            return port.Open();
-        }
-
-        protected byte[] Next_payload()
-        {
-            Assert.True(payloads.TryTake(out byte[] payload, 3000), "no payload received");
-            return payload;
-        }
-
-        protected void Assert_no_more_payloads()
-        {
-            Thread.Sleep(300);
-            Assert.Empty(payloads.Select(payload => string.Join(" ", payload)));
-        }
-
-        public void Dispose()
-        {
-            port.Dispose();
-            terminal.Dispose();
         }
     }
 }
