@@ -135,13 +135,13 @@ namespace Pelrebex.Comm
 
         public virtual void Close()
         {
+            Adapter_operational = false;
             data_reading_BW.CancelAsync();
             // Wakes the worker from WaitOne so it can see the cancellation; without it the loop
             // stays blocked until more data arrives.
             data_reading_event.Set();
 
 
-            Adapter_operational = false;
 
             Thread.Sleep(1000);
             Disconnect();
@@ -651,12 +651,12 @@ namespace Pelrebex.Comm
         }
 
         /// <summary>
-        /// Runs when the worker ends, so a Close that cancelled the worker is followed by a second
-        /// Close.
+        /// Runs when the worker ends; closes only a port that still counts as operational, so the
+        /// Close that cancelled the worker is not repeated over a port reopened since.
         /// </summary>
         protected override void Data_reading_stop(object sender, RunWorkerCompletedEventArgs e)
         {
-            Close();
+            if (Adapter_operational) Close();
         }
 
         public override void Send_data(List<byte> data)
@@ -812,7 +812,7 @@ namespace Pelrebex.Comm
 
         protected override void Data_reading_stop(object sender, RunWorkerCompletedEventArgs e)
         {
-            Close();
+            if (Adapter_operational) Close();
         }
 
         /// <summary>

@@ -99,9 +99,11 @@ namespace Pelrebex.Comm.Tests
             Thread.Sleep(1500);
             terminal.Write(85, 1, 2, 3, 6);
 
+            string on = "Adapter plugged-in and ON (" + terminal.Adapter_end + ")";
             Assert.Equal(Comm_baud_rate_t.bps_9600, port.Baud_rate);
-            Assert.Contains("Adapter plugged-in and OFF", statuses);
-            Assert.Equal("Adapter plugged-in and ON (" + terminal.Adapter_end + ")", port.Adapter_status);
+            // The worker's end must not close the reopened port a second time.
+            Assert.Equal(new[] { on, "Adapter plugged-in and OFF", on }, statuses);
+            Assert.Equal(on, port.Adapter_status);
             Assert.Equal(new byte[] { 1, 2, 3 }, Next_payload());
         }
     }
