@@ -1,7 +1,8 @@
 // Stand-in for the old ScottPlot WPF control (assembly ScottPlot), which no package registry here
 // serves: the registry has only a later, different API. A renderer is not rebuilt here: the plot
 // keeps what it is given (its plottables and axis limits), so the program's own reads of them are
-// right, and draws nothing.
+// right, and draws nothing. Its transparent background is hit-tested, so the program's mouse
+// handlers on it run.
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Controls;
@@ -11,6 +12,11 @@ namespace ScottPlot
     public class WpfPlot : UserControl
     {
         public Plot plt = new Plot();
+
+        public WpfPlot()
+        {
+            Background = System.Windows.Media.Brushes.Transparent;
+        }
 
         /// <summary>
         /// Draws nothing.
