@@ -164,7 +164,7 @@ namespace Pelrebex.Comm
 
         #region Independent Reading Loop
 
-        private bool Data_reading_loop_start()
+        protected bool Data_reading_loop_start()
         {
             Adapter_operational = true;
 
@@ -370,12 +370,14 @@ namespace Pelrebex.Comm
                 }
                 else
                 {
-                    //No room for a 5 byte packet, store the left over in index 2
+                    //No room for a 5 byte packet, store the left over in index 2. The scan ends
+                    //here, so a later 85 in the tail does not replace it with a shorter one.
                     output[2] = (byte)(length - i);
                     for (int z=0; z< length - i; z++)
                     {
                         output[z + 3] = input[z + i];
                     }
+                    break;
                 }
             }
                 return output;
@@ -601,21 +603,33 @@ namespace Pelrebex.Comm
             // FTDI latency timer in milliseconds.
             ftStatus = FTDIDevice.SetLatency(16);
             if (ftStatus != FTDI.FT_STATUS.FT_OK)
+            {
+                Disconnect();
                 return false;
+            }
 
             ftStatus = FTDIDevice.SetBaudRate((UInt32)Baud_rate);
             if (ftStatus != FTDI.FT_STATUS.FT_OK)
+            {
+                Disconnect();
                 return false;
+            }
 
             ftStatus = FTDIDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
             if (ftStatus != FTDI.FT_STATUS.FT_OK)
+            {
+                Disconnect();
                 return false;
+            }
 
             // The driver sets data_reading_event on received characters, which wakes the reading
             // loop.
             ftStatus = FTDIDevice.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, data_reading_event);
             if (ftStatus != FTDI.FT_STATUS.FT_OK)
+            {
+                Disconnect();
                 return false;
+            }
 
             return true;
         }
@@ -640,6 +654,7 @@ namespace Pelrebex.Comm
                 try
                 {
                     ftStatus = FTDIDevice.Read(data_read_array, numBytesAvailable, ref num_of_bytes_read);
+                    Array.Resize(ref data_read_array, (int)num_of_bytes_read);
                     if (ftStatus == FTDI.FT_STATUS.FT_OK)
                         Data_check(data_read_array);
                 }
@@ -651,12 +666,13 @@ namespace Pelrebex.Comm
         }
 
         /// <summary>
-        /// Runs when the worker ends; closes only a port that still counts as operational, so the
-        /// Close that cancelled the worker is not repeated over a port reopened since.
+        /// Runs when the worker ends, which only a Close brings about. A port that counts as
+        /// operational again was reopened before this ran, on a busy window thread, while the
+        /// worker still counted as busy, so its reading loop is started now.
         /// </summary>
         protected override void Data_reading_stop(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (Adapter_operational) Close();
+            if (Adapter_operational) Data_reading_loop_start();
         }
 
         public override void Send_data(List<byte> data)
@@ -746,7 +762,7 @@ namespace Pelrebex.Comm
                     {
                         // Baud_rate is not applied here; the port always runs at 115200, 8 data
                         // bits, no parity, 1 stop bit. The object is created once and reused on
-                        // later connects.
+                        // later connects, on the port that the presence check found last.
                         serial_COM = new SerialPort(Comm_port_name, 115200, Parity.None, 8, StopBits.One);
                         // DataReceived fires once at least five bytes, one full frame, are
                         // buffered.
@@ -756,7 +772,10 @@ namespace Pelrebex.Comm
                     }
 
                     if (serial_COM.IsOpen == false)
+                    {
+                        serial_COM.PortName = Comm_port_name;
                         serial_COM.Open();
+                    }
                     status = true;
                 }
             }
@@ -800,7 +819,7 @@ namespace Pelrebex.Comm
                 if (bytesToRead > 0)
                 {
                     byte[] data_read_array = new byte[bytesToRead];
-                    serial_COM.Read(data_read_array, 0, bytesToRead);
+                    Array.Resize(ref data_read_array, serial_COM.Read(data_read_array, 0, bytesToRead));
                     Data_check(data_read_array);
                 }
             }
@@ -812,7 +831,7 @@ namespace Pelrebex.Comm
 
         protected override void Data_reading_stop(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (Adapter_operational) Close();
+            if (Adapter_operational) Data_reading_loop_start();
         }
 
         /// <summary>

@@ -50,9 +50,14 @@ namespace Pelrebex.Comm.Tests
             terminal.Write(85, 1, 2, 3, 6, 85, 32);
             // DataReceived waits for five bytes, so the rest comes with two more.
             terminal.Write(0x34, 0x12, 0x66, 0, 0);
+            // The kept tail starts at its first 85, though a second 85 follows it.
+            terminal.Write(85, 1, 2, 3, 6, 85, 85, 1, 2);
+            terminal.Write(88, 0, 0, 0, 0);
 
             Assert.Equal(new byte[] { 1, 2, 3 }, Next_payload());
             Assert.Equal(new byte[] { 32, 0x34, 0x12 }, Next_payload());
+            Assert.Equal(new byte[] { 1, 2, 3 }, Next_payload());
+            Assert.Equal(new byte[] { 85, 1, 2 }, Next_payload());
             Assert_no_more_payloads();
         }
 
@@ -105,6 +110,40 @@ namespace Pelrebex.Comm.Tests
             Assert.Equal(new[] { on, "Adapter plugged-in and OFF", on }, statuses);
             Assert.Equal(on, port.Adapter_status);
             Assert.Equal(new byte[] { 1, 2, 3 }, Next_payload());
+        }
+
+        [Fact]
+        public void Changing_the_baud_rate_of_an_open_port_on_a_window_thread_keeps_it_reading()
+        {
+            Window_context window = new Window_context();
+            SynchronizationContext.SetSynchronizationContext(window);
+            port.Open();
+
+            port.Baud_rate = Comm_baud_rate_t.bps_9600;
+            // The old loop's end reaches the window only after the port has been reopened.
+            window.Run_posted();
+            terminal.Write(85, 1, 2, 3, 6);
+
+            string on = "Adapter plugged-in and ON (" + terminal.Adapter_end + ")";
+            Assert.Equal(new[] { on, "Adapter plugged-in and OFF", on }, statuses);
+            Assert.Equal(new byte[] { 1, 2, 3 }, Next_payload());
+        }
+
+        [Fact]
+        public void Open_after_the_adapter_comes_back_on_another_port_opens_that_port()
+        {
+            Open();
+            port.Close();
+
+            using (PseudoTerminal replugged = new PseudoTerminal())
+            {
+                Environment.SetEnvironmentVariable("PELREBEX_PNP_CAPTIONS", "JLink CDC UART Port (" + replugged.Adapter_end + ")");
+                Assert.True(Open());
+                replugged.Write(85, 1, 2, 3, 6);
+
+                Assert.Equal("Adapter plugged-in and ON (" + replugged.Adapter_end + ")", port.Adapter_status);
+                Assert.Equal(new byte[] { 1, 2, 3 }, Next_payload());
+            }
         }
     }
 }

@@ -60,10 +60,43 @@ namespace Pelrebex.Comm.Tests
             Assert_no_more_payloads();
         }
 
+        [Fact]
+        public void Dispose_on_a_window_thread_lets_the_reading_loop_end_there()
+        {
+            Window_context window = new Window_context();
+            SynchronizationContext.SetSynchronizationContext(window);
+            port.Open();
+
+            port.Dispose();
+            window.Run_posted();
+
+            Assert.Equal("Adapter plugged-in and OFF", statuses[statuses.Count - 1]);
+        }
+
         public void Dispose()
         {
             port.Dispose();
             terminal.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A window thread's context: what is posted to it waits until the thread is free, here until
+    /// Run_posted.
+    /// </summary>
+    public sealed class Window_context : SynchronizationContext
+    {
+        private readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
+
+        public override void Post(SendOrPostCallback callback, object state)
+        {
+            posted.Enqueue(() => callback(state));
+        }
+
+        public void Run_posted()
+        {
+            while (posted.TryDequeue(out Action action))
+                action();
         }
     }
 }
