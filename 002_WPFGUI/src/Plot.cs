@@ -93,9 +93,9 @@ namespace WPF_GUI
             _averageValues = new List<double>();
             XsBoost = new List<double>();
             _averageValuesBoost = new List<double>();
+            _refreshRate = refresh;
             InitGraph();
             _startup = true;
-            _refreshRate = refresh;
             _dispatcher = MainWindow.dispatcher;
             AQUISITIONS_PER_REFRESH = AQU_PER_REFRESH;
             _graphMinWidth = minW;
@@ -234,11 +234,11 @@ namespace WPF_GUI
                     if (Program.Window.Registers[48].Value == 0x101)
                     {
                         _averageValues.Add(_sum / _pointer);                                                                /*Durchschnitt der Daten wird berechnet*/
-                        // Each x value is the previous one plus _refreshRate/1000, rounded to
-                        // three decimals; for example, 10 gives a step of 0.01. The first point is
-                        // 0.
+                        // Each x value is the previous one plus the period 1/_refreshRate in
+                        // seconds, rounded to three decimals; for example, 10 gives a step of 0.1.
+                        // The first point is 0.
                         if (Xs.Count != 0)
-                            Xs.Add(Math.Round(Xs.ElementAt(Xs.Count() - 1) + _refreshRate / 1000.0, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
+                            Xs.Add(Math.Round(Xs.ElementAt(Xs.Count() - 1) + 1 / _refreshRate, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
                         else
                             Xs.Add(0.0);                                                                                     /*Zeitstempel [ms]*/
 
@@ -258,7 +258,7 @@ namespace WPF_GUI
                     {
                         _averageValuesBoost.Add(_sum / _pointer);                                                                /*Durchschnitt der Daten wird berechnet*/
                         if (XsBoost.Count != 0)
-                            XsBoost.Add(Math.Round(XsBoost.ElementAt(XsBoost.Count() - 1) + _refreshRate / 1000.0, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
+                            XsBoost.Add(Math.Round(XsBoost.ElementAt(XsBoost.Count() - 1) + 1 / _refreshRate, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
                         else
                             XsBoost.Add(0.0);                                                                                     /*Zeitstempel [ms]*/
 
@@ -305,7 +305,7 @@ namespace WPF_GUI
                                     ChangeTitleText("NO DATA");
                                 }
                             }
-                            Xs.Add(Math.Round(Xs.ElementAt(Xs.Count() - 1) + _refreshRate / 1000.0, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
+                            Xs.Add(Math.Round(Xs.ElementAt(Xs.Count() - 1) + 1 / _refreshRate, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
                             if (Xs.Count > _dataSize * 2)                                                                         /*So viel historie wird angezeigt*/
                             {
                                 Xs.RemoveRange(0, (int)(Xs.Count - _dataSize - 1));                                                /*Die alten Daten werden wieder gelöscht und darunter sind somit die neuen*/
@@ -329,7 +329,7 @@ namespace WPF_GUI
                                     ChangeTitleText("NO DATA");
                                 }
                             }
-                            XsBoost.Add(Math.Round(XsBoost.ElementAt(XsBoost.Count() - 1) + _refreshRate / 1000.0, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
+                            XsBoost.Add(Math.Round(XsBoost.ElementAt(XsBoost.Count() - 1) + 1 / _refreshRate, 3));                              /*Zeitstempel [ms] falls eine Liste schonmal von der zweiten genutzt wurde*/
                             if (XsBoost.Count > _dataSize * 2)                                                                         /*So viel historie wird angezeigt*/
                             {
                                 XsBoost.RemoveRange(0, (int)(XsBoost.Count - _dataSize - 1));                                                /*Die alten Daten werden wieder gelöscht und darunter sind somit die neuen*/
@@ -358,7 +358,7 @@ namespace WPF_GUI
                 // The wait is the target period of 1000/_refreshRate ms minus the time this loop
                 // has taken. For example, _refreshRate 10 gives 100 ms, and 30 ms of work leaves a
                 // 70 ms sleep.
-                long deltaTime = (int)(1000 * (1 / (_refreshRate))) - (System.Diagnostics.Stopwatch.GetTimestamp() - _deltaTime) / 10000; /*Berechnung wie lange gewartet werden muss bis nächste refresh ausgelöst werden soll*/
+                long deltaTime = (int)(1000 * (1 / (_refreshRate))) - (System.Diagnostics.Stopwatch.GetTimestamp() - _deltaTime) / (System.Diagnostics.Stopwatch.Frequency / 1000); /*Berechnung wie lange gewartet werden muss bis nächste refresh ausgelöst werden soll*/
                 // Work that took longer than the period gives a negative wait, which is clamped to
                 // 0.
                 Thread.Sleep((int)Math.Max(0, deltaTime));                                                              /*Falls berechnung länger gedauert hat als vorgegeben wird mit sleeptime 0 fortgefahren und nicht versucht -x zu spielen*/
@@ -417,11 +417,11 @@ namespace WPF_GUI
                                     ((ScottPlot.PlottableScatter)plottables.ElementAt(0)).xs = xVals;
                                     ((ScottPlot.PlottableScatter)plottables.ElementAt(0)).ys = yVals;
                                     plottables.ElementAt(0).pointCount = xVals.Count();
-                                    // Zoom moves the left edge right. With a step of 0.01 and
-                                    // _dataSize 500, the span is 5 s; at _zoom 2, distance is 2.5
-                                    // - 5 = -2.5, so the left edge moves 2.5 s right. At _zoom 1,
+                                    // Zoom moves the left edge right. With a step of 0.1 and
+                                    // _dataSize 500, the span is 50 s; at _zoom 2, distance is 25
+                                    // - 50 = -25, so the left edge moves 25 s right. At _zoom 1,
                                     // distance is 0.
-                                    distance = Math.Round(_refreshRate / 1000.0, 3) * _dataSize / _zoom - Math.Round(_refreshRate / 1000.0, 3) * _dataSize;
+                                    distance = Math.Round(1 / _refreshRate, 3) * _dataSize / _zoom - Math.Round(1 / _refreshRate, 3) * _dataSize;
 
                                     p.plt.Grid(null, null, null, Math.Abs(yVals.Max()) / Math.Max(Math.Abs(yVals.Min()), 0.0001));
                                     // The left edge stays at least 0.15 s before the newest point.

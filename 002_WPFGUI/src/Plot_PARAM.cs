@@ -137,7 +137,7 @@ namespace WPF_GUI
             // The minimum gap between redraws is (int)(1000 / refresh), e.g. refresh 20 gives 50.
             // Changes inside the gap are dropped, not queued, so the plot can lag until the next
             // change.
-            if ((Stopwatch.GetTimestamp() - _lastTime2) / TimeSpan.TicksPerMillisecond >= (int)(1000d * (1d / REFRESH_RATE_Mill)))
+            if ((Stopwatch.GetTimestamp() - _lastTime2) / (Stopwatch.Frequency / 1000) >= (int)(1000d * (1d / REFRESH_RATE_Mill)))
             {
                 _lastTime2 = Stopwatch.GetTimestamp();
                 DrawRefresh();

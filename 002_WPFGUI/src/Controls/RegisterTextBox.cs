@@ -147,8 +147,9 @@ namespace WPF_GUI.Controls
     {
       ushort b;
       // Rejects a keystroke when the resulting text is not a ushort, e.g. a '7' typed after
-      // "65535", or a minus sign.
-      eventArgs.Handled = !ushort.TryParse(RemoveWhiteSpaces(CombineText((TextBox)sender, eventArgs.Text)), out b);
+      // "65535", or a minus sign. Group separators and zero decimals, as FormatNumber writes them,
+      // are read as LostFocus reads them.
+      eventArgs.Handled = !ushort.TryParse(RemoveWhiteSpaces(CombineText((TextBox)sender, eventArgs.Text)), NumberStyles.Number, CultureInfo.CurrentCulture, out b);
     }
 
     private string CombineText(TextBox textBox, string newText)
@@ -205,8 +206,9 @@ namespace WPF_GUI.Controls
           break;
       }
       ushort b;
-      // The "0" prefix lets an empty result, such as deleting the last digit, count as valid.
-      eventArgs.Handled = !ushort.TryParse(RemoveWhiteSpaces("0" + text), out b);
+      // An empty result, such as deleting the last digit, counts as "0" and is valid. No "0" goes
+      // before other text: "0,500" would pass where ",500" fails in LostFocus.
+      eventArgs.Handled = !ushort.TryParse(RemoveWhiteSpaces(text.Length == 0 ? "0" : text), NumberStyles.Number, CultureInfo.CurrentCulture, out b);
     }
 
     private string FormatNumber(ushort number)

@@ -94,7 +94,9 @@ namespace WPF_GUI.Controls
             switch (eventArgs.Key)
             {
                 case Key.Delete:
-                    if (textBox.SelectionStart != 0 || textBox.SelectionLength != 0)
+                    // Delete with the caret at the end and nothing selected leaves the predicted
+                    // text unchanged.
+                    if (textBox.SelectionStart != textBox.Text.Length || textBox.SelectionLength != 0)
                     {
                         if (textBox.SelectionLength == 0 && textBox.SelectionStart != textBox.Text.Length)
                             text = text.Remove(textBox.SelectionStart, 1);
@@ -132,9 +134,9 @@ namespace WPF_GUI.Controls
             }
 
             double number;
-            // The "0" prefix lets an empty result ("" becomes "0") and a leading separator (".5"
-            // becomes "0.5") pass the check.
-            eventArgs.Handled = !double.TryParse("0" + text, out number);
+            // An empty result counts as "0" and passes the check. No "0" goes before other text:
+            // "0,234.50" would pass where ",234.50" fails in LostFocus.
+            eventArgs.Handled = !double.TryParse(text.Length == 0 ? "0" : text, out number);
         }
 
         #region DependencyProperties
