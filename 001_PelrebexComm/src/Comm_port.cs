@@ -117,8 +117,6 @@ namespace Pelrebex.Comm
             {
                 if (Connect())
                 {
-                    Stopwatch Stopwatch_Polling = Stopwatch.StartNew();
-
                     lastTime = Stopwatch.GetTimestamp();
 
                     start_data_reading_loop = Data_reading_loop_start();
@@ -681,7 +679,7 @@ namespace Pelrebex.Comm
 
             // Only a leading 63 is added here, with no checksum; the caller's list is modified in
             // place.
-            data.Insert(0, (byte)63);
+            data.Insert(0, 63);
 
             if (FTDIDevice.IsOpen)
             {
@@ -845,7 +843,7 @@ namespace Pelrebex.Comm
 
             // Start byte is inserted after the checksum, so it is not part of the sum. Frame sent:
             // 85, data bytes, sum.
-            data.Insert(0, (byte)85);
+            data.Insert(0, 85);
 
             try
             {
