@@ -36,7 +36,7 @@ namespace WPF_GUI
 
         public System.Collections.ObjectModel.ObservableCollection<Register> Registers { get; private set; }
 
-        private ushort[] _previousRegister = new ushort[128];
+        private ushort[] _previousRegister = new ushort[MAX_REGISTER];
 
         private Plot_VOUT plot_VOUT;
         private Plot_PARAM plot_PARAM;
@@ -159,8 +159,8 @@ namespace WPF_GUI
                 // window instead.
                 if (data[0] < MainWindow.MAX_REGISTER)
                 {
-                    Registers[(byte)data[0]].Value = value;
-                    _previousRegister[(byte)data[0]] = value;
+                    Registers[data[0]].Value = value;
+                    _previousRegister[data[0]] = value;
                 }
                 else
                 {

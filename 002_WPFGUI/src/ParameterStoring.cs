@@ -102,10 +102,10 @@ namespace WPF_GUI
 
             foreach (XmlNode variableNode in document.DocumentElement.ChildNodes)
             {
-                byte value = 0;
-                if (xmlRegisterMapping.TryGetValue(variableNode.Name, out value))
+                byte registerId = 0;
+                if (xmlRegisterMapping.TryGetValue(variableNode.Name, out registerId))
                 {
-                    Program.GetRegisters()[value].Value = ushort.Parse(variableNode.InnerText);
+                    Program.GetRegisters()[registerId].Value = ushort.Parse(variableNode.InnerText);
                 }
             }
         }

@@ -220,7 +220,6 @@ namespace WPF_GUI
         private void RefreshGraph()
         {
             long _deltaTime = 0;
-            System.Diagnostics.Stopwatch _sw = System.Diagnostics.Stopwatch.StartNew();
 
             while (isRunning)
             {

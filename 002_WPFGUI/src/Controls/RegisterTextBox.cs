@@ -85,15 +85,14 @@ namespace WPF_GUI.Controls
       PreviewTextInput += RegisterTextBox_PreviewTextInput;
       PreviewKeyDown += RegisterTextBox_PreviewKeyDown;
       Initialized += LoadBindings;
-      GotFocus += RegisterTextBox_isFocus; ;
+      GotFocus += RegisterTextBox_isFocus;
       ToolTipClosing += ToolTip_Closing;
       ToolTip = new ToolTip()
       {
         IsEnabled = true,
       };
 
-      ToolTip currToolTip = ((ToolTip)ToolTip);
-      ToolTipService.SetShowDuration(currToolTip, Int32.MaxValue);
+      ToolTipService.SetShowDuration((ToolTip)ToolTip, Int32.MaxValue);
       toolTip = false;
     }
 
@@ -114,10 +113,10 @@ namespace WPF_GUI.Controls
 
     private static void OnValueChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
     {
-      RegisterTextBox override_this = source as RegisterTextBox;
+      RegisterTextBox textBox = source as RegisterTextBox;
       // Routes bound value changes through the setter so that Text updates too. Reassigning the
       // same value raises no new change.
-      override_this.Value = (ushort)e.NewValue;
+      textBox.Value = (ushort)e.NewValue;
     }
 
     private void RegisterTextBox_LostFocus(object sender, RoutedEventArgs e)

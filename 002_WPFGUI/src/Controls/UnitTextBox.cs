@@ -33,7 +33,7 @@ namespace WPF_GUI.Controls
 
         private void LoadToolTip(object sender, EventArgs e)
         {
-            ((System.Windows.Controls.ToolTip)this.ToolTip).Content = ("Value from " + Min + " to " + Max);
+            ((ToolTip)this.ToolTip).Content = "Value from " + Min + " to " + Max;
         }
 
         private void UnitTextBox_LostFocus(object sender, RoutedEventArgs e)
